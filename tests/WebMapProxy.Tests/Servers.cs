@@ -1,0 +1,58 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Threading.Tasks;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Hosting.Server.Features;
+using Microsoft.AspNetCore.Http;
+
+namespace WebMapProxy.Tests
+{
+    public record Seen(string Method, string PathAndQuery, string Body, Dictionary<string, string> Headers);
+
+    // A small upstream on 127.0.0.1 with one or more ports; it answers with the Host it was asked for.
+    public sealed class Upstream : IAsyncDisposable
+    {
+        public readonly ConcurrentQueue<Seen> Requests = new ConcurrentQueue<Seen>();
+        public readonly string[] Hosts;
+        private readonly WebApplication app;
+
+        public Upstream(int ports = 1)
+        {
+            var builder = WebApplication.CreateSlimBuilder();
+            builder.WebHost.ConfigureKestrel(o => { for (var i = 0; i < ports; i++) o.Listen(IPAddress.Loopback, 0); });
+            app = builder.Build();
+            app.Run(async c =>
+            {
+                var body = await new StreamReader(c.Request.Body).ReadToEndAsync();
+                Requests.Enqueue(new Seen(c.Request.Method, c.Request.Path + c.Request.QueryString, body, c.Request.Headers.ToDictionary(h => h.Key, h => h.Value.ToString())));
+                var path = c.Request.Path.Value;
+                c.Response.StatusCode = path.Contains("missing") ? 404 : 200;
+                c.Response.ContentType = path.EndsWith(".png") ? "image/png" : path.EndsWith(".svg") ? "image/svg+xml" : "text/html";
+                await c.Response.WriteAsync(c.Request.Host.Value);
+            });
+            app.StartAsync().Wait();
+            Hosts = app.Urls.Select(u => new Uri(u).Authority).ToArray();
+        }
+
+        public ValueTask DisposeAsync() => app.DisposeAsync();
+    }
+
+    public static class Proxy
+    {
+        public static IWebHost Start(params string[] args)
+        {
+            var host = Program.CreateWebHostBuilder(new[] { "--urls", "http://127.0.0.1:0" }.Concat(args).ToArray()).Build();
+            host.Start();
+            return host;
+        }
+
+        public static Uri Url(this IWebHost host) => new Uri(host.ServerFeatures.Get<IServerAddressesFeature>().Addresses.First());
+
+        public static string TempDir() => Directory.CreateTempSubdirectory("wmp").FullName;
+    }
+}
