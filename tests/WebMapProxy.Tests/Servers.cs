@@ -53,6 +53,9 @@ namespace WebMapProxy.Tests
 
         public static Uri Url(this IWebHost host) => new Uri(host.ServerFeatures.Get<IServerAddressesFeature>().Addresses.First());
 
+        public static string ReadLogs(string folder) => string.Concat(Directory.GetFiles(folder).Select(f =>
+            new StreamReader(new FileStream(f, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)).ReadToEnd()));
+
         public static string TempDir() => Directory.CreateTempSubdirectory("wmp").FullName;
     }
 }
