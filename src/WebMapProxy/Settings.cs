@@ -18,5 +18,6 @@ namespace WebMapProxy
   public class SettingsServers
   {
     public string Default { get; set; }
+    public bool Cache { get; set; }
   }
 }

@@ -28,7 +28,7 @@ namespace WebMapProxy
             s.AddSingleton(settings.Servers);
             s.AddTransient<DBStorage>();
             s.AddSingleton<RedirectStorage>();
-            s.AddSingleton<Handler>();
+            if (settings.Servers.Cache) s.AddSingleton<Handler, HandlerCached>(); else s.AddSingleton<Handler>();
             s.AddProxy();
         }
 

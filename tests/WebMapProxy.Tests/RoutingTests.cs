@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Net.Http;
 using System.Threading.Tasks;
-using Microsoft.AspNetCore.Hosting;
 using Microsoft.Data.Sqlite;
 using Xunit;
 
@@ -15,7 +14,7 @@ namespace WebMapProxy.Tests
         private readonly Upstream upstream = new Upstream(5);
         private readonly string logs = Proxy.TempDir();
         private SqliteConnection db;
-        private IWebHost proxy;
+        private Proxy proxy;
         private HttpClient client;
         private string[] h => upstream.Hosts;
 
@@ -29,10 +28,10 @@ namespace WebMapProxy.Tests
             Exec("INSERT INTO Org VALUES (10, @p0, 'A', @p1, 0, NULL)", uidA.ToString(), h[0] + ";" + h[1]);
             Exec("INSERT INTO Org VALUES (11, @p0, 'B', @p1, 0, NULL)", Guid.NewGuid().ToString(), h[3]);
             Exec("INSERT INTO Org VALUES (12, @p0, 'C', NULL, 64, 1)", Guid.NewGuid().ToString());
-            proxy = Proxy.Start("--Servers:Default=" + h[4], "--Database:ConnectionString=Data Source=" + file,
+            proxy = new Proxy("--Servers:Default=" + h[4], "--Database:ConnectionString=Data Source=" + file,
                 "--Database:Period=1", "--Logging:Target=" + logs);
-            client = new HttpClient(new SocketsHttpHandler { UseCookies = false }) { BaseAddress = proxy.Url() };
-            return Eventually(() => Get("/", "10"), h[0]);
+            client = new HttpClient(new SocketsHttpHandler { UseCookies = false }) { BaseAddress = proxy.Url };
+            return Proxy.Eventually(() => Get("/", "10"), h[0]);
         }
 
         public async Task DisposeAsync()
@@ -57,12 +56,6 @@ namespace WebMapProxy.Tests
             return await (await client.SendAsync(request)).Content.ReadAsStringAsync();
         }
 
-        private static async Task Eventually<T>(Func<Task<T>> actual, T expected)
-        {
-            for (var end = DateTime.UtcNow.AddSeconds(15); DateTime.UtcNow < end && !Equals(await actual(), expected);) await Task.Delay(200);
-            Assert.Equal(expected, await actual());
-        }
-
         [Fact]
         public async Task RoutesByOrganisation()
         {
@@ -82,12 +75,12 @@ namespace WebMapProxy.Tests
             Exec("UPDATE Org SET RedirectHost = @p0 WHERE ID = 10", h[3]);
             Exec("INSERT INTO Org VALUES (13, @p0, 'D', @p1, 0, NULL)", Guid.NewGuid().ToString(), h[1]);
             Exec("DELETE FROM Org WHERE ID = 11");
-            await Eventually(() => Get("/", "10"), h[3]);
+            await Proxy.Eventually(() => Get("/", "10"), h[3]);
             Assert.Equal(h[1], await Get("/", "13"));
             Assert.Equal(h[4], await Get("/", "11"));
 
             Exec("ALTER TABLE Org RENAME TO OrgGone");
-            await Eventually(() => Task.FromResult(Proxy.ReadLogs(logs).Contains("Can't refresh organization list")), true);
+            await Proxy.Eventually(() => Task.FromResult(Proxy.ReadLogs(logs).Contains("Can't refresh organization list")), true);
             Assert.Equal(h[3], await Get("/", "10"));
         }
     }

@@ -9,6 +9,7 @@ using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.AspNetCore.Http;
+using Xunit;
 
 namespace WebMapProxy.Tests
 {
@@ -42,19 +43,30 @@ namespace WebMapProxy.Tests
         public ValueTask DisposeAsync() => app.DisposeAsync();
     }
 
-    public static class Proxy
+    // The proxy as Program builds it. Disposing stops it, as WMPService.OnStop does, and leaves its
+    // services alive: RedirectStorage's thread may still make its first refresh after a short run.
+    public sealed class Proxy : IDisposable
     {
-        public static IWebHost Start(params string[] args)
+        private readonly IWebHost host;
+        public readonly Uri Url;
+
+        public Proxy(params string[] args)
         {
-            var host = Program.CreateWebHostBuilder(new[] { "--urls", "http://127.0.0.1:0" }.Concat(args).ToArray()).Build();
+            host = Program.CreateWebHostBuilder(new[] { "--urls", "http://127.0.0.1:0" }.Concat(args).ToArray()).Build();
             host.Start();
-            return host;
+            Url = new Uri(host.ServerFeatures.Get<IServerAddressesFeature>().Addresses.First());
         }
 
-        public static Uri Url(this IWebHost host) => new Uri(host.ServerFeatures.Get<IServerAddressesFeature>().Addresses.First());
+        public void Dispose() => host.StopAsync().Wait();
 
         public static string ReadLogs(string folder) => string.Concat(Directory.GetFiles(folder).Select(f =>
             new StreamReader(new FileStream(f, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)).ReadToEnd()));
+
+        public static async Task Eventually<T>(Func<Task<T>> actual, T expected)
+        {
+            for (var end = DateTime.UtcNow.AddSeconds(15); DateTime.UtcNow < end && !Equals(await actual(), expected);) await Task.Delay(200);
+            Assert.Equal(expected, await actual());
+        }
 
         public static string TempDir() => Directory.CreateTempSubdirectory("wmp").FullName;
     }
