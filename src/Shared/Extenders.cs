@@ -11,7 +11,7 @@ namespace Shared
    {
       public static DateTime parseDT(this string dt)
       {
-         return DateTime.MinValue;
+         return DateTime.Parse(dt, System.Globalization.CultureInfo.InvariantCulture);
       }
    }
 }
