@@ -62,7 +62,7 @@ namespace WebMapProxy
             var redirectInfo = getRedirectHost(context.Request);
             logger.LogInformation("[{0}] [{1} => {2}] [{3}] {4}", context.Connection.RemoteIpAddress, redirectInfo.OrgId, redirectInfo.Host, context.Request.Method, url);
             var forwardContext = context.ForwardTo(redirectInfo.Host).AddXForwardedHeaders();
-            forwardContext.UpstreamRequest.Headers.Add("X-Forwarded-IP", context.Connection.RemoteIpAddress.ToString() ?? "");
+            forwardContext.UpstreamRequest.Headers.Add("X-Forwarded-IP", context.Connection.RemoteIpAddress?.ToString() ?? "");
             return forwardContext.Send();
         }
     }

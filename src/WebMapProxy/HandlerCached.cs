@@ -24,8 +24,9 @@ namespace WebMapProxy
       var path = context.Request.Path.ToString();
 
       var redirectInfo = getRedirectHost(context.Request);
+      var cacheKey = redirectInfo.Host + " " + url + context.Request.QueryString;
 
-      if (cache.TryGetValue(path, out var existItem))
+      if (cache.TryGetValue(cacheKey, out var existItem))
       {
         logger.LogInformation("[{0} => {1}] [{2}] [{4}] {3}", redirectInfo.OrgId, redirectInfo.Host, context.Connection.RemoteIpAddress, url, "HIT");
         var cachedContent = new ByteArrayContent(existItem.Data);
@@ -42,7 +43,7 @@ namespace WebMapProxy
         var mimeType = response.Content.Headers.ContentType?.ToString();
         if (allowedMimeTypes.Contains(mimeType))
         {
-          cache.AddOrUpdate(path, key => new CacheItem(path, mimeType, content), (key, existingItem) => new CacheItem(path, mimeType, content));
+          cache.AddOrUpdate(cacheKey, key => new CacheItem(path, mimeType, content), (key, existingItem) => new CacheItem(path, mimeType, content));
           logger.LogInformation("[{0} => {1}] [{2}] [{4}] {3}", redirectInfo.OrgId, redirectInfo.Host, context.Connection.RemoteIpAddress, url, "MISS");
         }
         else

@@ -10,8 +10,8 @@ namespace WebMapProxy
     {
       base.OnStart(args);
       host = Program.CreateWebHostBuilder(args).Build();
-      // Not awaited, so OnStart returns to the service manager while Kestrel keeps serving.
-      host.RunAsync();
+      // Returns once Kestrel listens, which keeps serving; throws when it can't, so a failed start is reported.
+      host.Start();
     }
 
     protected override void OnStop()

@@ -16,7 +16,7 @@ namespace WebMapProxy.Tests
             await using var upstream = new Upstream();
             using var proxy = new Proxy("--Servers:Default=" + upstream.Hosts[0], "--Servers:Cache=" + cache, "--Logging:Target=" + Proxy.TempDir());
             using var client = new HttpClient { BaseAddress = proxy.Url };
-            foreach (var path in new[] { "/tile.png", "/page", "/missing.png" })
+            foreach (var path in new[] { "/tile.png", "/tile.png?z=2", "/page", "/missing.png" })
             {
                 var first = await client.GetAsync(path);
                 var second = await client.GetAsync(path);
@@ -27,6 +27,7 @@ namespace WebMapProxy.Tests
             Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync("/missing.png")).StatusCode);
             var counts = upstream.Requests.GroupBy(r => r.PathAndQuery).ToDictionary(g => g.Key, g => g.Count());
             Assert.Equal(pngRequests, counts["/tile.png"]);
+            Assert.Equal(pngRequests, counts["/tile.png?z=2"]);
             Assert.Equal(2, counts["/page"]);
             Assert.Equal(3, counts["/missing.png"]);
         }

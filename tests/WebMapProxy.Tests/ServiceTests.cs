@@ -42,6 +42,7 @@ namespace WebMapProxy.Tests
             var port = FreePort();
             using var service = Run(port, upstream.Hosts[0]);
             var output = service.StandardOutput.ReadToEndAsync();
+            var error = service.StandardError.ReadToEndAsync();
             using var client = new HttpClient();
             await Proxy.Eventually(async () =>
             {
@@ -52,17 +53,19 @@ namespace WebMapProxy.Tests
             Process.Start("kill", "-TERM " + service.Id).WaitForExit();
             Assert.True(service.WaitForExit(15000));
             Assert.Equal(0, service.ExitCode);
-            Assert.Contains("Application is shutting down", await output);
+            Assert.Equal("", await error);
         }
 
-        [Fact]
-        public async Task FailedStartIsReported()
+        [Theory]
+        [InlineData("--console")]
+        [InlineData()]
+        public async Task FailedStartIsReported(params string[] mode)
         {
             var taken = new TcpListener(IPAddress.Loopback, 0);
             taken.Start();
-            using var console = Run(((IPEndPoint)taken.LocalEndpoint).Port, "127.0.0.1:1", "--console");
-            var error = console.StandardError.ReadToEndAsync();
-            Assert.True(console.WaitForExit(30000));
+            using var proxy = Run(((IPEndPoint)taken.LocalEndpoint).Port, "127.0.0.1:1", mode);
+            var error = proxy.StandardError.ReadToEndAsync();
+            Assert.True(proxy.WaitForExit(30000));
             taken.Stop();
             Assert.Matches("Can't start WebMapProxy\\s+Path: .+\\s+Message: (?i).*address already in use", await error);
         }
