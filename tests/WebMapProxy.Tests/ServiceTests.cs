@@ -41,7 +41,7 @@ namespace WebMapProxy.Tests
             await using var upstream = new Upstream();
             var port = FreePort();
             using var service = Run(port, upstream.Hosts[0]);
-            var output = service.StandardOutput.ReadToEndAsync();
+            _ = service.StandardOutput.ReadToEndAsync();
             var error = service.StandardError.ReadToEndAsync();
             using var client = new HttpClient();
             await Proxy.Eventually(async () =>
