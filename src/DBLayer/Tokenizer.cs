@@ -47,14 +47,14 @@ namespace DBLayer
             this.SFrom = string.IsNullOrEmpty(from.SFrom) ? (DateTime?)null : from.SFrom.parseDT().AddMinutes(-from.UTCOffset);
             this.STo = string.IsNullOrEmpty(from.STo) ? (DateTime?)null : from.STo.parseDT().AddMinutes(-from.UTCOffset);
 
-            string SDevices = Serials != null && Serials.Any() ?
+            string devices = Serials != null && Serials.Any() ?
               Convert.ToBase64String(Serials.Select(p => BitConverter.GetBytes(p)).Aggregate((acc, sel) => acc.Concat(sel).ToArray())) : "";
 
             this.carPath = from.carPath ?? "";
             this.geoPathFilter = from.geoPathFilter ?? "";
             this.geoPathShow = from.geoPathShow ?? "";
 
-            string content = Login + "\n" + Pass + "\n" + ((int)UTCOffset.TotalMinutes).ToString() + "\n" + SDevices + "\n" + (SFrom?.Ticks ?? 0).ToString() +
+            string content = Login + "\n" + Pass + "\n" + ((int)UTCOffset.TotalMinutes).ToString() + "\n" + devices + "\n" + (SFrom?.Ticks ?? 0).ToString() +
                "\n" + (STo?.Ticks ?? 0).ToString() + "\n" + (string.IsNullOrEmpty(carPath) ? "" : carPath.Trim())
                + "\n" + (string.IsNullOrEmpty(geoPathFilter) ? "" : geoPathFilter.Trim())
                + "\n" + (string.IsNullOrEmpty(geoPathShow) ? "" : geoPathShow.Trim());
@@ -81,10 +81,10 @@ namespace DBLayer
 
                 if (strs.Any())
                 {
-                    var SFrom = long.Parse(strs.Dequeue());
-                    if (SFrom > 0) this.SFrom = new DateTime(SFrom, DateTimeKind.Utc);
-                    var STo = long.Parse(strs.Dequeue());
-                    if (STo > 0) this.STo = new DateTime(STo, DateTimeKind.Utc);
+                    var fromTicks = long.Parse(strs.Dequeue());
+                    if (fromTicks > 0) this.SFrom = new DateTime(fromTicks, DateTimeKind.Utc);
+                    var toTicks = long.Parse(strs.Dequeue());
+                    if (toTicks > 0) this.STo = new DateTime(toTicks, DateTimeKind.Utc);
 
                     if (strs.Any()) this.carPath = strs.Dequeue();
 
