@@ -27,11 +27,10 @@ namespace WebMapProxy
             this.lifeTime = lifeTime;
             this.settings = settings;
             this.logger = logger;
-            var th = new Thread(handler) { IsBackground = true };
-            th.Start();
+            new Thread(refreshLoop) { IsBackground = true }.Start();
         }
 
-        private void handler()
+        private void refreshLoop()
         {
             do
             {
