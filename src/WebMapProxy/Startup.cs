@@ -19,17 +19,17 @@ namespace WebMapProxy
 
         internal IConfiguration Configuration { get; }
 
-        public void ConfigureServices(IServiceCollection s)
+        public void ConfigureServices(IServiceCollection services)
         {
             var settings = this.Configuration.Get<Settings>();
-            s.AddSingleton(settings);
+            services.AddSingleton(settings);
             // Registered separately so consumers can take these sections directly.
-            s.AddSingleton(settings.Database);
-            s.AddSingleton(settings.Servers);
-            s.AddTransient<DBStorage>();
-            s.AddSingleton<RedirectStorage>();
-            if (settings.Servers.Cache) s.AddSingleton<Handler, HandlerCached>(); else s.AddSingleton<Handler>();
-            s.AddProxy();
+            services.AddSingleton(settings.Database);
+            services.AddSingleton(settings.Servers);
+            services.AddTransient<DBStorage>();
+            services.AddSingleton<RedirectStorage>();
+            if (settings.Servers.Cache) services.AddSingleton<Handler, HandlerCached>(); else services.AddSingleton<Handler>();
+            services.AddProxy();
         }
 
         public void Configure(IApplicationBuilder app, ILoggerFactory loggerFactory, IHostApplicationLifetime appLifetime)
