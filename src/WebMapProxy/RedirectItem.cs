@@ -19,11 +19,11 @@ namespace WebMapProxy
       ID = id.ToString();
       UID = uid.ToString();
       // Empty entries are dropped, so "a,,b" gives a and b; an empty or separator-only string
-      // leaves c empty and c[0] throws.
-      var c = hosts.Split(SPLIT_CHARS, StringSplitOptions.RemoveEmptyEntries);
-      Host = c[0].ToLower();
+      // leaves parts empty and parts[0] throws.
+      var parts = hosts.Split(SPLIT_CHARS, StringSplitOptions.RemoveEmptyEntries);
+      Host = parts[0].ToLower();
       // A single host fills both Host and HostService.
-      HostService = c.Length > 1 ? c[1].ToLower() : c[0];
+      HostService = parts.Length > 1 ? parts[1].ToLower() : parts[0];
     }
 
     public override string ToString()
