@@ -44,8 +44,8 @@ namespace DBLayer
         public Tokenizer(IEncryptor encryptor, MakeTokenModel from) : this(encryptor, from.SLogin, from.SPass, TimeSpan.FromMinutes(from.UTCOffset), null, null)
         {
             this.Serials = from.SDevices;
-            this.SFrom = string.IsNullOrEmpty(from.SFrom) ? (DateTime?)null : from.SFrom.parseDT().AddMinutes(-from.UTCOffset);
-            this.STo = string.IsNullOrEmpty(from.STo) ? (DateTime?)null : from.STo.parseDT().AddMinutes(-from.UTCOffset);
+            this.SFrom = string.IsNullOrEmpty(from.SFrom) ? null : from.SFrom.parseDT().AddMinutes(-from.UTCOffset);
+            this.STo = string.IsNullOrEmpty(from.STo) ? null : from.STo.parseDT().AddMinutes(-from.UTCOffset);
 
             string devices = Serials != null && Serials.Any() ?
               Convert.ToBase64String(Serials.Select(p => BitConverter.GetBytes(p)).Aggregate((acc, sel) => acc.Concat(sel).ToArray())) : "";
