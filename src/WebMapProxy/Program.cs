@@ -30,7 +30,7 @@ namespace WebMapProxy
             catch (Exception ex)
             {
                 EventLog.WriteEntry("WebMapProxy", string.Join(Environment.NewLine, new string[] { "Can't start WebMapProxy", "Path: "  + exPath, "Message: " + (ex.InnerException ?? ex).Message }),
-                  System.Diagnostics.EventLogEntryType.Error, 1000);
+                  EventLogEntryType.Error, 1000);
             }
         }
 

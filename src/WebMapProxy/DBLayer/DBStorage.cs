@@ -6,7 +6,7 @@ using Microsoft.Extensions.Logging;
 
 namespace WebMapProxy.DBLayer
 {
-  public class DBStorage : Microsoft.EntityFrameworkCore.DbContext
+  public class DBStorage : DbContext
   {
     private readonly string connectionString;
     private readonly ILogger logger;
